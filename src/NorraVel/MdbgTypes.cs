@@ -1,0 +1,18 @@
+using CodemanderDebuggerEngine;
+
+namespace NorraVel
+{
+    public interface IMDbgSourceFile
+    {
+        string Path { get; }
+        string this[int lineNo] { get; }
+        int Count { get; }
+    } // end class IMDbgSourceFile
+
+    public interface IMDbgSourceFileMgr
+    {
+        void ClearDocumentCache();
+
+        IMDbgSourceFile GetSourceFile(string path);
+    }// end class IMDbgSourceFileMgr
+} // end namespace CodemanderDebugger
