@@ -82,6 +82,8 @@ public class ShellExecute : IDisposable
 					process.Kill();
 					throw new System.Exception("ERROR: Process took too long to finish: " + outputStringBuilder.ToString());
 				}
+				// WaitForExit(timeout) may return before the asynchronous readers have taken all output.
+				process.WaitForExit();
 				// Only exit code zero returns normally; any other code throws with the code and
 				// the stderr text.
 				if (process.ExitCode != 0)

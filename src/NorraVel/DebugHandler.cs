@@ -212,6 +212,7 @@ namespace NorraVel
 
                     workingDir = @"d:\home\site\wwwroot";
                 }
+                workingDir = System.Environment.GetEnvironmentVariable("DEBUGGEE_WORKING_DIR") ?? workingDir;
                 System.IO.Directory.SetCurrentDirectory(workingDir);
 
                 debuggeeExeWithPath = Path.Combine(workingDir, exeFilename);
@@ -597,8 +598,6 @@ namespace NorraVel
                 CodemanderDebuggerEngine.DebugValue[] aa;
                 aa = thread.CurrentFrame.Function.GetActiveLocalVarsCodemanderTest(process, thread.CurrentFrame);
 
-                var corValue = thread.CurrentFrame.CorFrame.GetLocalVariable(10);
-                CodemanderDebuggerEngine.DebugValue varValue = new CodemanderDebuggerEngine.DebugValue(process, corValue);
                 int depth = 0;
                 int maxdepth = 0;
                 bool expandOnlyExpandedClientVarNodes = true;
@@ -831,9 +830,9 @@ namespace NorraVel
                     {
                         sm = "{   \"debugevent\": \"" + "Assembly:" + "\", \"assembly\": \"" + StringTools.ToEscapedJsonString(assembly.Name) + "\"}";
                         this.BroadcastMessage(sm);
-                        foreach (CorDebugger.CorModule module in assembly.Modules.Cast<CorDebugger.CorModule>().ToList())
+                        foreach (CorDebugger.CorModule assemblyModule in assembly.Modules.Cast<CorDebugger.CorModule>().ToList())
                         {
-                            sm = "{   \"debugevent\": \"" + "Module:" + "\", \"module\": \"" + StringTools.ToEscapedJsonString(module.Name) + "\"}";
+                            sm = "{   \"debugevent\": \"" + "Module:" + "\", \"module\": \"" + StringTools.ToEscapedJsonString(assemblyModule.Name) + "\"}";
                             this.BroadcastMessage(sm);
                         }
                     }

@@ -21,3 +21,14 @@ namespace NorraVel
 
     public delegate void CommandExecutedEventHandler(Object sender, CommandExecutedEventArgs e);
 }
+
+namespace NorraVel
+{
+    public class MDbgModeItem
+    {
+    }
+
+    public class CommandExecutedEventArgs : EventArgs
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace NorraVel
+{
+    public class MyMetadataReader
+    {
+    }
+}
