@@ -60,7 +60,7 @@ namespace NorraVel.Tests
             Assert.Contains("Detach", page);
             fixture.Clear();
             fixture.Send("continue");
-            fixture.WaitFor("message received", m => (string)m["isAlive"] == "false");
+            fixture.WaitFor("message received from Codemander to debugger", m => (string)m["isAlive"] == "false");
             Assert.Empty(fixture.All("breakpoint"));
             fixture.Attach(debuggee);
             fixture.WaitFor("OnModuleLoad");

@@ -126,11 +126,11 @@ namespace NorraVel.Tests
         public List<JToken> All(string debugevent, Func<JToken, bool> where = null)
         {
             lock (messages)
-                return messages.Select(Parse).Where(m => m != null && ((string)m["debugevent"] ?? "").StartsWith(debugevent)
+                return messages.Select(Parse).Where(m => m != null && (string)m["debugevent"] == debugevent
                     && (where == null || where(m))).ToList();
         }
 
-        /// <summary>The first message since the last Clear whose debugevent starts with the given text.</summary>
+        /// <summary>The first message of that debugevent since the last Clear.</summary>
         public JToken WaitFor(string debugevent, Func<JToken, bool> where = null)
         {
             for (var stop = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < stop; Thread.Sleep(20))
