@@ -20,10 +20,7 @@ namespace NorraVel
     }
 
     public delegate void CommandExecutedEventHandler(Object sender, CommandExecutedEventArgs e);
-}
 
-namespace NorraVel
-{
     public class MDbgModeItem
     {
     }
