@@ -62,13 +62,14 @@ public class ShellExecute : IDisposable
 				// Stdout lines go only to outputStringBuilder, which becomes the returned text.
 				process.OutputDataReceived += (sender, eventArgs) => { 
                     SendOutputToBrowser(eventArgs.Data); 
-                    outputStringBuilder.AppendLine(eventArgs.Data); 
+                    lock (outputStringBuilder) outputStringBuilder.AppendLine(eventArgs.Data); 
                 };
 				// Stderr lines go to both builders, so the returned text includes them while
-				// errorStringBuilder keeps them alone.
+				// errorStringBuilder keeps them alone. The two streams' events come on different threads, so
+				// both handlers lock outputStringBuilder.
 				process.ErrorDataReceived += (sender, eventArgs) => { 
                     SendOutputToBrowser(eventArgs.Data); 
-                    outputStringBuilder.AppendLine(eventArgs.Data); 
+                    lock (outputStringBuilder) outputStringBuilder.AppendLine(eventArgs.Data); 
                     errorStringBuilder.AppendLine(eventArgs.Data); 
                 };
 				process.Start();

@@ -30,7 +30,8 @@ public static class StringTools
 
     public static string EscapeJavscriptObjectString(string s)
     {
-        return s?.Replace("\r\n", "\n")
+        return s?.Replace("\\", "\\\\")
+            .Replace("\r\n", "\n")
             .Replace("\n", "\\n")
             .Replace("\t", "\\t")
             .Replace("'", "\\'")

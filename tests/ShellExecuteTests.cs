@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace NorraVel.Tests
@@ -8,6 +9,18 @@ namespace NorraVel.Tests
         public void ACommandGivesItsOutput()
         {
             Assert.Equal("hello", new ShellExecute().ExecuteCommandline("/bin/sh", "-c \"echo hello\"").Trim());
+        }
+
+        [Fact]
+        public void OutputAndErrorsWrittenTogetherAreAllKept()
+        {
+            string line = new string('x', 8000);
+            // Enough pool threads for both streams' events to come at once, as on a busy server.
+            System.Threading.ThreadPool.SetMinThreads(8, 8);
+            string output = new ShellExecute().ExecuteCommandline("/bin/sh",
+                "-c \"yes " + line + " 2>/dev/null | head -n 5000 & yes " + line + " 2>/dev/null | head -n 5000 >&2; wait\"");
+
+            Assert.Equal(10000, output.Split('\n').Count(text => text.Trim() == line));
         }
 
         [Fact]

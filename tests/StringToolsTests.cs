@@ -13,9 +13,9 @@ namespace NorraVel.Tests
         }
 
         [Fact]
-        public void JavascriptEscapingEscapesBothQuotesAndKeepsBackslashes()
+        public void JavascriptEscapingDoublesBackslashesFirstAndEscapesBothQuotes()
         {
-            Assert.Equal("it\\'s \\\"a\\\"\\n\\", StringTools.EscapeJavscriptObjectString("it's \"a\"\r\n\\"));
+            Assert.Equal("it\\'s \\\"a\\\"\\n\\\\\\\"", StringTools.EscapeJavscriptObjectString("it's \"a\"\r\n\\\""));
         }
 
         [Fact]
