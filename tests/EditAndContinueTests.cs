@@ -83,7 +83,7 @@ namespace NorraVel.Tests
         }
 
         [Fact]
-        public void BadDeltasAndModulesThatAreNotEditableAreRefused()
+        public void BadDeltasAreRefusedAndAProjectModuleOfAnyNameIsEditable()
         {
             fixture.AttachAndStop(8);
 
@@ -92,7 +92,8 @@ namespace NorraVel.Tests
             Assert.Contains("portable PDB", Failure(MetadataDelta(true), MetadataDelta(true)));
 
             fixture.Attach(fixture.StartDebuggee("worker.exe"), "worker");
-            Assert.Contains("not made editable", Failure(MetadataDelta(true), PdbDelta(), "worker"));
+            SendDeltas(MetadataDelta(true), PdbDelta(), "worker");
+            fixture.WaitFor(Applied);
         }
     }
 }

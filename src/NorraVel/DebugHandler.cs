@@ -484,14 +484,11 @@ namespace NorraVel
                     // Enable edit & continue only for modules that are in presnt in project
                     if ( ProjectModuleFileNames.Any (a => a.AssemblyFileName == moduleFilename ))
                     {
-                        if ( moduleFilename.Contains("demoweb.exe") )
-                        {                           
                             message = "{   \"debugevent\": \"" + "Enabling JIT ENC for module" + "\", \"module\": \"" + StringTools.ToEscapedJsonString(e.Module.Name) + "\"}";
                             this.BroadcastMessage(message);
                             e.Module.JITCompilerFlags = CorDebugger.CorDebugJITCompilerFlags.CompilerEncEnabled;
                             message = "{   \"debugevent\": \"" + "JIT ENC was enabled for module" + "\", \"module\": \"" + StringTools.ToEscapedJsonString(e.Module.Name) + "\"}";
                             this.BroadcastMessage(message);
-                        }
                     }
                    
                 }
@@ -817,7 +814,7 @@ namespace NorraVel
                 sm = "{   \"debugevent\": \"Inside DebugMessage, delta byte array lengths: " + "\", \"metadataBytes\": \"" + deltaMetadataBytes.Length + "\", \"ilBytes\": \"" + deltaILBytes.Length + "\", \"pdbBytes\": \"" + deltaPdbBytes.Length + "\", \"file\": \"" + file + "\"}";
                 this.BroadcastMessage(sm);
                 string projectFilename = Path.GetFileName(projectFile);
-                string assemblyFilename = ProjectModuleFileNames.FirstOrDefault(a => a.ProjectFileName == projectFilename).AssemblyFileName;
+                string assemblyFilename = ProjectModuleFileNames.FirstOrDefault(a => a.ProjectFileName == projectFilename)?.AssemblyFileName;
                 try
                 {
                     sm = "{   \"debugevent\": \"Inside DebugMessage, about to apply deltas : " + "\", \"assemblyFilename\": \"" + assemblyFilename + "\"}";
@@ -1043,8 +1040,13 @@ namespace NorraVel
                 frame = thread.CurrentFrame;
                 position = "Position, function " + frame.Function?.FullName + " in source file:" + thread.CurrentSourcePosition?.Path + ":" + (thread.CurrentSourcePosition?.Line ?? 0);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (thread == null)
+                {
+                    this.BroadcastMessage("{   \"debugevent\": \"" + "ChangeVariableValue: No active thread" + "\", \"message\": \"" + StringTools.ToEscapedJsonString(ex.Message) + "\"}");
+                    return;
+                }
             }
 
 
@@ -1170,7 +1172,7 @@ namespace NorraVel
                 }
                 catch (Exception exc)
                 {
-                    message = "{   \"debugevent\": \"" + "ChangeVariableValue: Exception when setting variable value" + "\", \"message\": \"" + exc.Message + "\"}";
+                    message = "{   \"debugevent\": \"" + "ChangeVariableValue: Exception when setting variable value" + "\", \"message\": \"" + StringTools.ToEscapedJsonString(exc.Message) + "\"}";
                     this.BroadcastMessage(message);
                 }
             }
@@ -1278,7 +1280,6 @@ namespace NorraVel
                             + "\", \"filePath\": \"" + StringTools.ToEscapedJsonString(filePath) + "\"}";
                             this.BroadcastMessage(message);
                             breakpoints.Add(dbp);
-                            break;
                         }
                     }
                 }
@@ -1318,7 +1319,7 @@ namespace NorraVel
                 try
                 {
                     string fullPath = filePath;
-                    message = "{   \"debugevent\": \"" + "breakpointlocation" + "\",  \"location\": \"" + fullPath + "\"}";
+                    message = "{   \"debugevent\": \"" + "breakpointlocation" + "\",  \"location\": \"" + StringTools.ToEscapedJsonString(fullPath) + "\"}";
                     this.BroadcastMessage(message);
 
                     if (add)
@@ -1353,13 +1354,13 @@ namespace NorraVel
                         {
                             if (delete)
                             {
-                                message = "{   \"debugevent\": \"" + "deletebreakpoint" + "\",  \"location\": \"" + fullPath + "\",  \"line\": \"" + line + "\",  \"id\": \"" + breakpoint.Number + "\"}";
+                                message = "{   \"debugevent\": \"" + "deletebreakpoint" + "\",  \"location\": \"" + StringTools.ToEscapedJsonString(fullPath) + "\",  \"line\": \"" + line + "\",  \"id\": \"" + breakpoint.Number + "\"}";
                                 this.BroadcastMessage(message);
                                 breakpoint.Delete();
                             }
                             if (enable)
                             {
-                                message = "{   \"debugevent\": \"" + "enablebreakpoint" + "\",  \"location\": \"" + fullPath + "\",  \"line\": \"" + line + "\",  \"id\": \"" + breakpoint.Number + "\"}";
+                                message = "{   \"debugevent\": \"" + "enablebreakpoint" + "\",  \"location\": \"" + StringTools.ToEscapedJsonString(fullPath) + "\",  \"line\": \"" + line + "\",  \"id\": \"" + breakpoint.Number + "\"}";
                                 this.BroadcastMessage(message);
                                 if (breakpoint.IsBound)
                                 {
@@ -1368,7 +1369,7 @@ namespace NorraVel
                             }
                             if (disable)
                             {
-                                message = "{   \"debugevent\": \"" + "disablebreakpoint" + "\",  \"location\": \"" + fullPath + "\",  \"line\": \"" + line + "\",  \"id\": \"" + breakpoint.Number + "\"}";
+                                message = "{   \"debugevent\": \"" + "disablebreakpoint" + "\",  \"location\": \"" + StringTools.ToEscapedJsonString(fullPath) + "\",  \"line\": \"" + line + "\",  \"id\": \"" + breakpoint.Number + "\"}";
                                 this.BroadcastMessage(message);
                                 breakpoint.Enabled = false;
                             }

@@ -30,6 +30,8 @@ namespace NorraVel.Controllers
                     foreach (var item in pairList)
                     {
                         var arr = item.Split('|').ToList();
+                        if (arr.Count < 2)
+                            continue;
                         projectAssemblyPairs.Add(new ProjectFileNameToAssemblyFileName { ProjectFileName = arr[0], AssemblyFileName = arr[1] });
                     }
                 }
@@ -91,6 +93,8 @@ namespace NorraVel.Controllers
                     foreach (var item in pairList)
                     {
                         var arr = item.Split('|').ToList();
+                        if (arr.Count < 2)
+                            continue;
                         projectAssemblyPairs.Add(new ProjectFileNameToAssemblyFileName { ProjectFileName = arr[0], AssemblyFileName = arr[1] });
                     }
 
