@@ -11,4 +11,4 @@ namespace NorraVel
         string GetFileLocation(string file);
         void Associate(string originalName, string newName);
     } // end interface IMDbgFileLocator
-} // end namespace CodemanderDebugger
+} // end namespace NorraVel

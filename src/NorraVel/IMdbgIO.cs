@@ -25,4 +25,4 @@ namespace NorraVel
         ConsoleKeyInfo ReadKey(bool intercept);
         string ReadLine();
     }
-} // end namespace CodemanderDebugger
+} // end namespace NorraVel

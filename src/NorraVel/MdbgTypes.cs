@@ -7,12 +7,12 @@ namespace NorraVel
         string Path { get; }
         string this[int lineNo] { get; }
         int Count { get; }
-    } // end class IMDbgSourceFile
+    } // end interface IMDbgSourceFile
 
     public interface IMDbgSourceFileMgr
     {
         void ClearDocumentCache();
 
         IMDbgSourceFile GetSourceFile(string path);
-    }// end class IMDbgSourceFileMgr
-} // end namespace CodemanderDebugger
+    }// end interface IMDbgSourceFileMgr
+} // end namespace NorraVel
