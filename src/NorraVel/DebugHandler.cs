@@ -291,12 +291,12 @@ namespace NorraVel
                 info = "{   \"debugevent\": \"" + "CorProcess_OnFunctionRemapOpportunity" + "\", \"message\": \"Continuing the debuggee in the updated IL at IL offset: " + remapTo + "\", \"newILOffset\": \"" + remapTo + "\"}";
                 this.BroadcastMessage(info);
 
-                CodemanderDebuggerEngine.DebugModule module2 = process.Modules.Lookup(e.OldFunction.Module);
-                CodemanderDebuggerEngine.DebugFunction debugFunction = module2.GetFunction(e.OldFunction);
+                CodemanderDebuggerEngine.DebugModule debugModule = process.Modules.Lookup(e.OldFunction.Module);
+                CodemanderDebuggerEngine.DebugFunction debugFunction = debugModule.GetFunction(e.OldFunction);
 
 
                 CodemanderDebuggerEngine.MDbgSourcePosition mdbgSourcePosition = debugFunction.GetSourcePositionFromIP(e.OldILOffset);
-                module2.IncreaseEditsCounter(mdbgSourcePosition.Path);
+                debugModule.IncreaseEditsCounter(mdbgSourcePosition.Path);
                 process.Threads.InvalidateAllStacks();
             }
             catch (Exception ex)
@@ -592,8 +592,8 @@ namespace NorraVel
                 corAppDomain = thread.CorThread.AppDomain;
                 corEval = thread.CorThread.CreateEval();
 
-                CodemanderDebuggerEngine.DebugValue[] aa;
-                aa = thread.CurrentFrame.Function.GetActiveLocalVarsCodemanderTest(process, thread.CurrentFrame);
+                CodemanderDebuggerEngine.DebugValue[] localVariables;
+                localVariables = thread.CurrentFrame.Function.GetActiveLocalVarsCodemanderTest(process, thread.CurrentFrame);
 
                 int depth = 0;
                 int maxdepth = 0;
@@ -602,7 +602,7 @@ namespace NorraVel
                 
                 List<VariableEx> local_vars = new List<VariableEx>();
                 int nodeIdentifierCounter = 0;
-                foreach (CodemanderDebuggerEngine.DebugValue variable in aa)
+                foreach (CodemanderDebuggerEngine.DebugValue variable in localVariables)
                 {
                     local_vars.Add(DumpValue(variable, depth, maxdepth, nodeIdentifierCounter.ToString(), "", expandOnlyExpandedClientVarNodes));
                     nodeIdentifierCounter++;
@@ -836,15 +836,15 @@ namespace NorraVel
 
                     sm = "{   \"debugevent\": \"Inside DebugMessage, before getting assembly." + "\"}";
                     this.BroadcastMessage(sm);
-                    var assembly1 = corAppDomain.Assemblies.Cast<CorDebugger.CorAssembly>()
+                    var projectAssembly = corAppDomain.Assemblies.Cast<CorDebugger.CorAssembly>()
                                      .Where(n => n.Name.EndsWith(assemblyFilename))
                                      .Single();
 
                     sm = "{   \"debugevent\": \"Inside DebugMessage, before getting module." + "\"}";
                     this.BroadcastMessage(sm);
-                    var module = assembly1.Modules.Cast<CorDebugger.CorModule>()
+                    var module = projectAssembly.Modules.Cast<CorDebugger.CorModule>()
                                      .Single();
-                    CodemanderDebuggerEngine.DebugModule module2 = process.Modules.Lookup(module);
+                    CodemanderDebuggerEngine.DebugModule debugModule = process.Modules.Lookup(module);
 
                     if ( (module.Name).Contains(assemblyFilename))
                     {
@@ -885,7 +885,7 @@ namespace NorraVel
                         sm = "{   \"debugevent\": \"Inside DebugMessage, before updating symbol store." + "\"}";
                         this.BroadcastMessage(sm);
 
-                        ISymbolReader symReader = module2.SymReader;
+                        ISymbolReader symReader = debugModule.SymReader;
                         MemoryStream memStream = new MemoryStream(deltaPdbBytes);
                         ManagedIStream stream = new ManagedIStream(memStream);
 
@@ -895,7 +895,7 @@ namespace NorraVel
                         ((CorDebugger.ISymbolReader2)symReader).UpdateSymbolStore(null, stream);
 
                         // update the debugger's symbol reader
-                        module2.UpdateSymbols(symReader);
+                        debugModule.UpdateSymbols(symReader);
 
                         sm = "{   \"debugevent\": \"Inside DebugMessage, symbol store updated successfully." + "\"}";
                         this.BroadcastMessage(sm);
@@ -921,11 +921,11 @@ namespace NorraVel
 
         private VariableEx DumpValue(CodemanderDebuggerEngine.DebugValue variable, int depth, int maxdepth, string nodeIdentifier, string fullNodeNameIdentifier, bool expandOnlyExpandedClientVarNodes = false)
         {
-            VariableEx ex = new VariableEx(variable, nodeIdentifier);
+            VariableEx variableEx = new VariableEx(variable, nodeIdentifier);
             if (String.IsNullOrEmpty(fullNodeNameIdentifier))
-                ex.FullNodeNameIdentifier = ex.Name;
+                variableEx.FullNodeNameIdentifier = variableEx.Name;
             else
-                ex.FullNodeNameIdentifier = fullNodeNameIdentifier + "." + ex.Name;
+                variableEx.FullNodeNameIdentifier = fullNodeNameIdentifier + "." + variableEx.Name;
 
 
 
@@ -935,7 +935,7 @@ namespace NorraVel
             else if (variable.IsComplexType)
             {
                 bool expandClientVarNode = false;
-                if ( expandOnlyExpandedClientVarNodes && ExpandedVariableNodeIdentifiers.Contains(ex.FullNodeNameIdentifier))
+                if ( expandOnlyExpandedClientVarNodes && ExpandedVariableNodeIdentifiers.Contains(variableEx.FullNodeNameIdentifier))
                     expandClientVarNode = true;
                 else if (depth < maxdepth)
                     expandClientVarNode = true;
@@ -946,19 +946,19 @@ namespace NorraVel
                     CodemanderDebuggerEngine.DebugValue[] items = variable.GetFields();
                     if ( items != null)
                     {
-                        ex.Fields = new List<VariableEx>();
+                        variableEx.Fields = new List<VariableEx>();
                         if (expandOnlyExpandedClientVarNodes)
-                            ex.IsExpanded = true;
+                            variableEx.IsExpanded = true;
                         int i = 0;
                         foreach (CodemanderDebuggerEngine.DebugValue item in items)
                         {
-                            ex.Fields.Add( DumpValue(item, depth + 1, maxdepth, nodeIdentifier + "." + i, ex.FullNodeNameIdentifier, expandOnlyExpandedClientVarNodes));
+                            variableEx.Fields.Add( DumpValue(item, depth + 1, maxdepth, nodeIdentifier + "." + i, variableEx.FullNodeNameIdentifier, expandOnlyExpandedClientVarNodes));
                             i++;
                         }
                     }
                 }
             }
-            return ex;
+            return variableEx;
         }
 
         private void AddBreakPoints(CodemanderDebuggerEngine.DebugProcess process)
@@ -1236,10 +1236,10 @@ namespace NorraVel
         private CodemanderDebuggerEngine.DebugValue FindLocalVariableByFullName(CodemanderDebuggerEngine.DebugThread thread, string fullName, bool isAsyncLocalVariable)
         {
             CodemanderDebuggerEngine.DebugValue result = null;
-            CodemanderDebuggerEngine.DebugValue [] aa = thread.CurrentFrame.Function.GetActiveLocalVarsCodemanderTest(process, thread.CurrentFrame);
+            CodemanderDebuggerEngine.DebugValue [] localVariables = thread.CurrentFrame.Function.GetActiveLocalVarsCodemanderTest(process, thread.CurrentFrame);
 
             int nodeIdentifierCounter = 0;
-            foreach (CodemanderDebuggerEngine.DebugValue variable in aa)
+            foreach (CodemanderDebuggerEngine.DebugValue variable in localVariables)
             {
                 bool found = false;
                 result = FindLocalVariableByFullNameRecursive(variable, fullName, "", out found);
