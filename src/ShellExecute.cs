@@ -57,7 +57,6 @@ public class ShellExecute : IDisposable
 				process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 				process.StartInfo.CreateNoWindow = true;
 
-				process.StartInfo.UseShellExecute = false;
 				process.EnableRaisingEvents = false;
 				// Stdout lines go only to outputStringBuilder, which becomes the returned text.
 				process.OutputDataReceived += (sender, eventArgs) => { 
@@ -90,10 +89,6 @@ public class ShellExecute : IDisposable
 				if (process.ExitCode != 0)
 				{
 					var message = outputStringBuilder.ToString();
-                    var more = "";
-                    var details = new Dictionary<string, object>();
-                    details.Add("ExitCode", process.ExitCode);
-                    details.Add("Errors", errorStringBuilder.ToString());
 					throw new ShellExecuteException("Process exited with non-zero exit code of: " + process.ExitCode + System.Environment.NewLine + ", " + message, process.ExitCode, errorStringBuilder.ToString());
 				}
 			}
@@ -116,8 +111,7 @@ public class ShellExecute : IDisposable
 		}
 
 		// Reached only when the process finished in time with exit code zero.
-		var results = outputStringBuilder.ToString();
-		return results;
+		return outputStringBuilder.ToString();
 	}
 
 	private void Process_Exited(object sender, EventArgs e)

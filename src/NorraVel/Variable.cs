@@ -14,14 +14,13 @@ namespace NorraVel
             this.Name = variable.Name;
             if (Name.Contains("k__BackingField"))
             {
-                this.Name = (this.Name.Replace("k__BackingField", "").Replace("<", "").Replace(">", ""));
+                this.Name = this.Name.Replace("k__BackingField", "").Replace("<", "").Replace(">", "");
             }
             this.IsComplexType = variable.IsComplexType;
             this.IsArrayType = variable.IsArrayType;
             this.IsNull = variable.IsNull;
             this.TypeName = variable.TypeName;
-            string str = variable.GetStringValue(0, false).Replace("\"", "");            
-            this.StringValue = str;
+            this.StringValue = variable.GetStringValue(0, false).Replace("\"", "");
             this.NodeIdentifier = nodeIdentifier;
         }
 
@@ -48,15 +47,14 @@ namespace NorraVel
             this.Name = variable.Name;
             if (Name.Contains("k__BackingField"))
             {
-                this.Name = (this.Name.Replace("k__BackingField", "").Replace("<", "").Replace(">", ""));
+                this.Name = this.Name.Replace("k__BackingField", "").Replace("<", "").Replace(">", "");
             }
             this.IsComplexType = variable.IsComplexType;
             this.IsArrayType = variable.IsArrayType;
             this.IsNull = variable.IsNull;
             this.TypeName = variable.TypeName;
             this.IsAsyncLocalVariable = variable.IsAsyncLocalVariable;
-            string str = variable.GetStringValue(0, false).Replace("\"", "");
-            this.StringValue = str;
+            this.StringValue = variable.GetStringValue(0, false).Replace("\"", "");
             this.NodeIdentifier = nodeIdentifier;
         }
 

@@ -15,15 +15,13 @@ namespace NorraVel.Controllers
         [HttpGet("Attach")]
         public IActionResult Attach()
         {
-            var localhostPort = System.Environment.GetEnvironmentVariable("ASPNETCORE_PORT");
-            var result = string.Empty;
             var projectAssemblyPairs = new List<ProjectFileNameToAssemblyFileName>();
             if (string.IsNullOrEmpty(Request.Query["start"].ToString()) == false)
             {
 
-                if (string.IsNullOrEmpty((string)Request.Query["modulefilenames"]) == false)
+                if (string.IsNullOrEmpty(Request.Query["modulefilenames"]) == false)
                 {
-                    var modulefilenames = Convert.ToString(Request.Query["modulefilenames"].ToString());
+                    var modulefilenames = Request.Query["modulefilenames"].ToString();
 
                     var pairList = modulefilenames.Split(',').ToList();
 
@@ -61,7 +59,7 @@ namespace NorraVel.Controllers
                     pid = Convert.ToInt32(Request.Query["pid"].ToString());
                 }
 
-                result = DebugHandler.Instance.AttachToProcess(pid, exe, siteUrl, projectAssemblyPairs, symbolpath, isLocalhostDebugging);
+                DebugHandler.Instance.AttachToProcess(pid, exe, siteUrl, projectAssemblyPairs, symbolpath, isLocalhostDebugging);
                 return View();
             }
             else
@@ -79,14 +77,13 @@ namespace NorraVel.Controllers
         {
             try
             {
-                var result = string.Empty;
 
 
                 var projectAssemblyPairs = new List<ProjectFileNameToAssemblyFileName>();
 
-                if (string.IsNullOrEmpty((string)Request.Query["modulefilenames"]) == false)
+                if (string.IsNullOrEmpty(Request.Query["modulefilenames"]) == false)
                 {
-                    var modulefilenames = Convert.ToString(Request.Query["modulefilenames"].ToString());
+                    var modulefilenames = Request.Query["modulefilenames"].ToString();
 
                     var pairList = modulefilenames.Split(',').ToList();
 
@@ -105,7 +102,7 @@ namespace NorraVel.Controllers
                     symbolpath = Request.Query["symbolpath"].ToString();
                 }
 
-                result = DebugHandler.Instance.AttachToProcess(0, string.Empty, string.Empty, projectAssemblyPairs, symbolpath, false);
+                DebugHandler.Instance.AttachToProcess(0, string.Empty, string.Empty, projectAssemblyPairs, symbolpath, false);
                 return View();
             }
             catch (Exception ex)
