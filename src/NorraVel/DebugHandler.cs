@@ -231,8 +231,8 @@ namespace NorraVel
                 process.SymbolPath = this.symbolPath;
 
 
-                process.Breakpoints.AddBreakpoint += new EventHandler<CodemanderDebuggerEngine.BreakpointCollectionChangedEventArgs>(Breakpoints_AddBreakpoint);
-                process.Breakpoints.ChangedBreakpoint += new EventHandler<CodemanderDebuggerEngine.BreakpointCollectionChangedEventArgs>(Breakpoints_ChangedBreakpoint);
+                process.Breakpoints.AddBreakpoint += Breakpoints_AddBreakpoint;
+                process.Breakpoints.ChangedBreakpoint += Breakpoints_ChangedBreakpoint;
 
                 process.PostDebugEvent += Process_PostDebugEvent;
 
@@ -246,7 +246,7 @@ namespace NorraVel
 
                     System.Net.WebClient wc = new System.Net.WebClient();
                     string urlStarting = siteUrl + "/xdebug/start";
-                    string result = wc.DownloadString(urlStarting);
+                    wc.DownloadString(urlStarting);
                 });
             }
             else
@@ -442,7 +442,6 @@ namespace NorraVel
                 }
                 else if (ev.CallbackType == CorDebugger.ManagedCallbackType.OnDebuggerError)
                 {
-                    var e = ev.CallbackArgs as CodemanderDebuggerEngine.DebuggerErrorStopReason;
                     message = "{   \"debugevent\": \"" + "OnDebuggerError" + "\"}";
                     this.BroadcastMessage(message);
                 }
@@ -846,7 +845,7 @@ namespace NorraVel
                                      .Single();
                     CodemanderDebuggerEngine.DebugModule debugModule = process.Modules.Lookup(module);
 
-                    if ( (module.Name).Contains(assemblyFilename))
+                    if ( module.Name.Contains(assemblyFilename))
                     {
                         sm = "{   \"debugevent\": \"Inside DebugMessage, found module " + assemblyFilename + "\"}";
                         this.BroadcastMessage(sm);
@@ -869,7 +868,7 @@ namespace NorraVel
                     {
                         sm = "{   \"debugevent\": \"Inside DebugMessage, about to apply deltas, stopping process : " + "\"}";
                         this.BroadcastMessage(sm);
-                        process.CorProcess.Stop(-1);
+                        process.CorProcess.Stop(Timeout.Infinite);
                     }
 
                     sm = "{   \"debugevent\": \"Inside DebugMessage, before ApplyChanges." + "\"}";
@@ -963,7 +962,7 @@ namespace NorraVel
 
         private void AddBreakPoints(CodemanderDebuggerEngine.DebugProcess process)
         {
-            process.Breakpoints.AddBreakpoint += new EventHandler<CodemanderDebuggerEngine.BreakpointCollectionChangedEventArgs>(Breakpoints_AddBreakpoint);
+            process.Breakpoints.AddBreakpoint += Breakpoints_AddBreakpoint;
 
             string message = "{   \"debugevent\": \"" + "addbreakpoints" + "\"}";
             this.BroadcastMessage(message);
@@ -1079,7 +1078,6 @@ namespace NorraVel
                 this.BroadcastMessage(message);
                 try
                 {
-                    bool isNull = false;
                     message = "{   \"debugevent\": \"" + "ChangeVariableValue: Test!" + "\"}";
                     this.BroadcastMessage(message);
                     try
